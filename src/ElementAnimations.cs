@@ -48,11 +48,11 @@ namespace ElementsCombat
         /// </summary>
         static readonly Dictionary<Element, AnimationSet> Sets = new Dictionary<Element, AnimationSet>
         {
-            { Element.Water, new AnimationSet { block = "ProteccionAgua", attacks = new[] { "Atk_Q_Agua", null, "Click_1_Agua", "Click_1_Agua2" } } }, // no grounded E
-            { Element.Earth, new AnimationSet { block = "MuroTierra", attacks = new[] { "SaltoGolpBajo", "Atk_E_Tierra", "Click_1_Tierra", "Click_1_Tierra" } } },
-            { Element.Fire,  new AnimationSet { block = "Blockeo1", attacks = new[] { "Roca2Manos", "BoltFuego", "PunDer", "Click_2_Fuego" } } }, // PunDer is the shared Click fallback
+            { Element.Agua, new AnimationSet { block = "ProteccionAgua", attacks = new[] { "Atk_Q_Agua", null, "Click_1_Agua", "Click_1_Agua2" } } }, // no grounded E
+            { Element.Tierra, new AnimationSet { block = "MuroTierra", attacks = new[] { "SaltoGolpBajo", "Atk_E_Tierra", "Click_1_Tierra", "Click_1_Tierra" } } },
+            { Element.Fuego, new AnimationSet { block = "Blockeo1", attacks = new[] { "Roca2Manos", "BoltFuego", "PunDer", "Click_2_Fuego" } } }, // PunDer is the shared Click fallback
             // No grounded Q or E clip.
-            { Element.Air,   new AnimationSet { block = "BlockeoAire2", attacks = new[] { null,          null,       "PunDer", "Click_2_Aire"  } } },
+            { Element.Aire,  new AnimationSet { block = "BlockeoAire2", attacks = new[] { null,          null,       "PunDer", "Click_2_Aire"  } } },
         };
 
         /// <summary>

@@ -175,9 +175,9 @@ namespace ElementsCombat
                 return;
             }
             if (app == null || !app.Playing) return; float dt = Time.deltaTime;
-            // Outside local or training mode, a dead fighter stays down until something else
+            // Outside mode 0 (respawning) or training, a dead fighter stays down until something else
             // resets it.
-            if (!Alive) { respawnTime -= dt; if (respawnTime <= 0 && (app.config.mode == GameMode.Local || app.config.training)) ResetFighter(); return; }
+            if (!Alive) { respawnTime -= dt; if (respawnTime <= 0 && (app.config.mode == 0 || app.config.training)) ResetFighter(); return; }
             for (int i = 0; i < 4; i++) cooldown[i] = Mathf.Max(0, cooldown[i] - dt);
             shieldCooldown = Mathf.Max(0, shieldCooldown - dt); dodgeCooldown = Mathf.Max(0, dodgeCooldown - dt); shieldTime = Mathf.Max(0, shieldTime - dt); dodgeTime = Mathf.Max(0, dodgeTime - dt); slowTime = Mathf.Max(0, slowTime - dt); castLock = Mathf.Max(0, castLock - dt); rootTime = Mathf.Max(0, rootTime - dt); heavyTime = Mathf.Max(0, heavyTime - dt);
             Energy = Mathf.Min(100, Energy + dt * (element == Element.Agua ? 14 : 12));

@@ -27,7 +27,7 @@ namespace ElementsCombat
             bool host = Array.IndexOf(Environment.GetCommandLineArgs(), "-ecSmokeHost") >= 0;
             r.network.Port = 47777;
             r.network.Publish = host;
-            var profile = new Profile(host ? "SmokeHost" : "SmokeClient", host ? Element.Isotope : Element.Nova);
+            var profile = new Profile(host ? "SmokeHost" : "SmokeClient", host ? Element.Fuego : Element.Aire);
             if (host) r.network.Host(profile);
             else r.network.Join("127.0.0.1", 47777, profile);
             // The whole check must finish within 35 real seconds or it fails with exit code 1.

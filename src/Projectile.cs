@@ -28,7 +28,7 @@ namespace ElementsCombat
             p.visual = Vfx.Projectile(go.transform, f.element, s.radius, direction, slot == 3, slot);
             var trail = go.AddComponent<TrailRenderer>();
             trail.time = 0.18f; trail.startWidth = s.radius; trail.endWidth = 0;
-            trail.material = f.element == Element.Eau ? Vfx.Glossy(Vfx.WaterLight, 0.6f) : Art.Mat(Catalog.Tint(f.element));
+            trail.material = f.element == Element.Agua ? Vfx.Glossy(Vfx.WaterLight, 0.6f) : Art.Mat(Catalog.Tint(f.element));
             trail.minVertexDistance = 0.15f;
         }
 
@@ -60,7 +60,7 @@ namespace ElementsCombat
                 return;
             }
             transform.position += direction * step;
-            if (owner.element != Element.Eau) visual.Rotate(90 * dt, 150 * dt, 0);
+            if (owner.element != Element.Agua) visual.Rotate(90 * dt, 150 * dt, 0);
         }
 
         /// <summary>
@@ -216,7 +216,7 @@ namespace ElementsCombat
 
             var l = animator.GetIKPosition(AvatarIKGoal.LeftFoot);
             var r = animator.GetIKPosition(AvatarIKGoal.RightFoot);
-            var upHint = Vector3.up, upRHint = Vector3.up;
+            Vector3 upHint = Vector3.up, upRHint = Vector3.up;
 
             UpdateBrace(dt, gait);
 

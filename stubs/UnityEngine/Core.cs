@@ -438,12 +438,26 @@ namespace UnityEngine
                 foreach (var o in batch) o.DestroyNow();
             }
         }
+        /// <summary>Calls each [RuntimeInitializeOnLoadMethod] of the assembly, as the engine does after its first scene.</summary>
+        internal static void RunInitializers(Assembly game)
+        {
+            foreach (var type in game.GetTypes())
+                foreach (var m in type.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
+                    if (m.IsDefined(typeof(RuntimeInitializeOnLoadMethodAttribute))) m.Invoke(null, null);
+        }
         /// <summary>Ends the world: every object is destroyed, as when the player closes.</summary>
         internal static void Shutdown()
         {
             foreach (var c in components.ToList()) if (c.transform.parent == null && c is Transform t) pendingDestroy.Add(t.gameObject);
             FlushDestroyed();
             PlayerPrefs.Save();
+        }
+        /// <summary>For tests: ends the world and starts a new, empty one.</summary>
+        internal static void Reset()
+        {
+            Shutdown();
+            coroutines.Clear(); exitCode = null; Time.timeScale = 1;
+            Input.held.Clear(); Input.EndFrame();
         }
     }
 }

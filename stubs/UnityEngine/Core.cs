@@ -281,18 +281,24 @@ namespace UnityEngine
         readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
         internal bool done;
         float resumeAt = float.NegativeInfinity;
+        int steppedFrame;
         Coroutine waitFor;
 
         internal Coroutine(MonoBehaviour owner, IEnumerator routine) { this.owner = owner; stack.Push(routine); }
-        internal bool Ready => !done && Time.time >= resumeAt && (waitFor == null || waitFor.done);
+        // A coroutine resumes at the earliest in the frame after the one it last ran in.
+        internal bool Ready => !done && Time.frames > steppedFrame && Time.time >= resumeAt && (waitFor == null || waitFor.done);
         internal void Step()
         {
-            waitFor = null; resumeAt = float.NegativeInfinity;
+            waitFor = null; resumeAt = float.NegativeInfinity; steppedFrame = Time.frames;
             while (!done)
             {
                 if (!owner || stack.Count == 0) { done = true; return; }
                 var top = stack.Peek();
-                if (!top.MoveNext()) { stack.Pop(); continue; }
+                bool more;
+                // As in the engine, an exception ends only the coroutine that threw it.
+                try { more = top.MoveNext(); }
+                catch (Exception e) { Debug.LogError(e); done = true; return; }
+                if (!more) { stack.Pop(); continue; }
                 switch (top.Current)
                 {
                     case WaitForSeconds w: resumeAt = Time.time + w.seconds; return;
@@ -457,7 +463,7 @@ namespace UnityEngine
         {
             Shutdown();
             coroutines.Clear(); exitCode = null; Time.timeScale = 1;
-            Input.held.Clear(); Input.EndFrame();
+            Input.held.Clear(); Array.Clear(Input.mouse); Input.EndFrame(); GUI.Reset();
         }
     }
 }

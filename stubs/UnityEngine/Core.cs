@@ -430,6 +430,7 @@ namespace UnityEngine
             foreach (var c in coroutines.ToList()) if (c.Ready && c.owner.gameObject.activeInHierarchy) c.Step();
             coroutines.RemoveAll(c => c.done);
             foreach (var b in behaviours) if (b.started && Live(b)) Send(b, "LateUpdate");
+            Camera.RenderTargets();
             GUI.BeginPass();
             foreach (var b in behaviours) if (Live(b)) Send(b, "OnGUI");
             GUI.EndPass();

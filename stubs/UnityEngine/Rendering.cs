@@ -239,6 +239,12 @@ namespace UnityEngine
         public RenderTexture targetTexture;
         /// <summary>Nothing is drawn: the target is cleared to the background colour.</summary>
         public void Render() { if (targetTexture) Array.Fill(targetTexture.pixels, backgroundColor); }
+        /// <summary>Each frame, as in the engine, every enabled camera on an active object renders into its target texture.</summary>
+        internal static void RenderTargets()
+        {
+            foreach (var c in Engine.components.OfType<Camera>().ToList())
+                if (c && c.enabled && c.targetTexture && c.gameObject.activeInHierarchy) c.Render();
+        }
         float Aspect => targetTexture ? (float)targetTexture.w / targetTexture.h : (float)Screen.width / Screen.height;
         public Ray ViewportPointToRay(Vector3 pos)
         {

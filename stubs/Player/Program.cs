@@ -86,7 +86,7 @@ namespace Player
                 case "type": GUI.Type(rest); return 2;
                 case "erase": GUI.Erase(Count(0, 1)); return 2;
                 case "key":
-                    if (args.Length == 0 || !Enum.TryParse<KeyCode>(args[0], true, out var key) || key == KeyCode.None)
+                    if (args.Length == 0 || !Enum.TryParse<KeyCode>(args[0], true, out var key) || !Enum.IsDefined(key))
                     { Console.Error.WriteLine("key: unknown key " + rest); return 0; }
                     Input.held.Add(key); Input.pressed.Add(key);
                     afterFrames = () => Input.held.Remove(key);

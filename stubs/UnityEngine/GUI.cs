@@ -7,7 +7,7 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum TextAnchor { MiddleCenter = 4 }
     public class GUIStyleState { public Color textColor = Color.black; }
     public class GUIStyle
     {
@@ -17,7 +17,7 @@ namespace UnityEngine
         public GUIStyleState normal = new GUIStyleState();
         public RectOffset padding = new RectOffset(0, 0, 0, 0);
         public bool wordWrap;
-        public GUIStyle() { }
+        internal GUIStyle() { }
         public GUIStyle(GUIStyle other)
         {
             alignment = other.alignment; font = other.font; fontSize = other.fontSize; wordWrap = other.wordWrap;
@@ -106,7 +106,7 @@ namespace UnityEngine
         }
         internal static void EndPass()
         {
-            // A click that no text field took drops the keyboard focus, as does a field gone from the screen.
+            // A click that hit no control drops the keyboard focus, as does a field gone from the screen.
             if (click || fieldIndex <= focus) focus = -1;
             click = false; edits.Clear();
             last = pass; canvas = current;
@@ -193,7 +193,7 @@ namespace UnityEngine
     }
     public enum KeyCode
     {
-        None = 0, Escape = 27, Space = 32, A = 97, C = 99, D = 100, E = 101, F = 102, Q = 113, S = 115, T = 116, W = 119,
+        Escape = 27, Space = 32, A = 97, C = 99, D = 100, E = 101, F = 102, Q = 113, S = 115, T = 116, W = 119,
         RightShift = 303, LeftShift = 304, LeftControl = 306
     }
     public static class Input

@@ -408,8 +408,13 @@ namespace UnityEngine
             foreach (var c in coroutines) if (c.owner == m) c.done = true;
             if (m.awoken) Send(m, "OnDestroy");
         }
-        static int Order(Component c) =>
-            c.GetType().GetCustomAttribute<DefaultExecutionOrder>(true)?.order ?? 0;
+        static readonly Dictionary<Type, int> orders = new Dictionary<Type, int>();
+        static int Order(Component c)
+        {
+            var type = c.GetType();
+            if (!orders.TryGetValue(type, out var order)) orders[type] = order = type.GetCustomAttribute<DefaultExecutionOrder>(true)?.order ?? 0;
+            return order;
+        }
         static bool Live(MonoBehaviour m) => m && m.enabled && m.gameObject.activeInHierarchy;
 
         /// <summary>Runs one frame of the given real length: Start, Update, coroutines, LateUpdate, OnGUI, then destruction.</summary>

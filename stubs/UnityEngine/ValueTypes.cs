@@ -568,11 +568,13 @@ namespace UnityEngine
             for (int i = 0; i < 256; i++) p[256 + i] = p[i];
             return p;
         }
-        static float Grad(int h, float dx, float dy)
+        // 16 unit gradient directions, worked out once.
+        static readonly float[] s_GradX = new float[16], s_GradY = new float[16];
+        static Mathf()
         {
-            float ang = (h & 15) * (MathF.PI / 8f) + MathF.PI / 16f; // 16 unit gradient directions
-            return MathF.Cos(ang) * dx + MathF.Sin(ang) * dy;
+            for (int h = 0; h < 16; h++) { float ang = h * (MathF.PI / 8f) + MathF.PI / 16f; s_GradX[h] = MathF.Cos(ang); s_GradY[h] = MathF.Sin(ang); }
         }
+        static float Grad(int h, float dx, float dy) => s_GradX[h & 15] * dx + s_GradY[h & 15] * dy;
         static float Fade(float t) => t * t * t * (t * (t * 6f - 15f) + 10f);
 
         public static float PerlinNoise(float x, float y)

@@ -239,6 +239,9 @@ namespace ElementsCombat
                 foreach (Member member in members.Values.ToArray())
                     if (Time.unscaledTime - member.seen > 15f || (member.closeAt > 0f && Time.unscaledTime >= member.closeAt))
                         member.peer.Dispose();
+                // A published room renews its directory lease every 30 s, one announcement at a
+                // time.
+                if (Publish && !announcementBusy && Time.unscaledTime >= nextAnnounce) { nextAnnounce = Time.unscaledTime + 30f; Announce(); }
             }
             else
             {

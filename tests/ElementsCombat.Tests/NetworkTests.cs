@@ -155,6 +155,7 @@ namespace ElementsCombat.Tests
             Send(client, new NetMessage { type = "hello", name = "Beto", element = 2 });
             Assert.True(Wait(() => Net.Lobby.Length == 2));
 
+            app.config.minutes = app.config.rounds = 1;
             Net.StartMatch();
             Assert.True(Wait(() => { Pump(client); return app.screen == ScreenId.Match && got.Any(m => m.type == "start"); }));
             Assert.Equal(4, app.fighters.Count);
@@ -178,6 +179,7 @@ namespace ElementsCombat.Tests
             Assert.False(beto.remoteControlled);
             Assert.Equal("Beto (bot)", beto.displayName);
             Assert.Single(Net.Lobby);
+            Assert.True(Until(() => app.screen == ScreenId.Results, 200, .5f));
         }
 
         [Fact]
@@ -203,6 +205,11 @@ namespace ElementsCombat.Tests
             Send(host, State(2, new Vector3(2, 0, 7)));
             Assert.True(Wait(() => (app.fighters[1].transform.position - new Vector3(2, 0, 7)).magnitude < .01f));
             Assert.True(Wait(() => { Pump(host); return got.Any(m => m.type == "input"); }));
+            var results = State(3, new Vector3(2, 0, 7));
+            results.results = true;
+            results.result = "Ana gana la partida";
+            Send(host, results);
+            Assert.True(Wait(() => app.screen == ScreenId.Results));
 
             host.Dispose();
             Assert.True(Wait(() => app.screen == ScreenId.Multiplayer));

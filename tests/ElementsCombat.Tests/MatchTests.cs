@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Reflection;
 using UnityEngine;
 using Xunit;
 
@@ -11,11 +10,12 @@ namespace ElementsCombat.Tests
         GameApp Start(int map = 0, int mode = 0, int bots = 3, int rounds = 1, bool training = false)
         {
             Boot();
-            typeof(GameApp).GetMethod("ChooseMode", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(app, new object[] { training });
-            app.selected = 0;
+            if (training) Click("ENTRENAMIENTO"); else { Click("JUGAR"); Click("SOLO"); }
+            Click("01"); Click("Seleccionar");
+            Assert.Equal(ScreenId.Setup, app.screen);
             app.config.map = map; app.config.mode = mode; app.config.bots = bots; app.config.rounds = rounds;
             app.config.minutes = 1; app.config.difficulty = 0;
-            app.StartGame();
+            Click("Iniciar partida");
             Assert.True(Until(() => app.screen == ScreenId.Match, 60));
             Frames(20);
             return app;
@@ -35,6 +35,10 @@ namespace ElementsCombat.Tests
             Assert.All(app.fighters, f => { Assert.True(f.motor.isGrounded, f.displayName); Assert.InRange(f.transform.position.y, -.02f, .02f); });
             Assert.True(app.arena.SafeStep(app.arena.Spawns[0]));
             Assert.False(app.arena.SafeStep(new Vector3(24, 0, 24)));
+            string hud = Texts();
+            foreach (var text in new[] { "NARA", "200 / 200", "RONDA 1 / 1", "PUNTUACIÓN", "Marea", "Corriente", "Gota", "Lanza de hielo", "F · Escudo listo" })
+                Assert.Contains(text, hud);
+            Assert.Equal(4, GUI.last.Count(d => d.kind == "texture" && d.texture is Texture2D icon && icon != Texture2D.whiteTexture));
 
             var p = app.player; float z = p.transform.position.z, yaw = app.cameraRig.yaw, energy = p.Energy;
             Input.held.Add(KeyCode.W); Input.mouseX = 5; Frames(30); Input.held.Clear();
@@ -44,8 +48,9 @@ namespace ElementsCombat.Tests
             Press(KeyCode.Q);
             Assert.True(p.cooldown[0] > 6 && p.Energy < energy - 20);
 
-            Press(KeyCode.Escape);
+            Press(KeyCode.Escape); Frames(1);
             Assert.Equal(ScreenId.Pause, app.screen);
+            Assert.Equal(new[] { "Continuar", "Opciones", "Volver al menú" }, Buttons());
             var before = app.fighters.Select(f => f.transform.position).ToArray(); float clock = app.remaining;
             Frames(30);
             Assert.Equal(before, app.fighters.Select(f => f.transform.position).ToArray());
@@ -114,6 +119,8 @@ namespace ElementsCombat.Tests
             Kill(bot, p);
             Assert.Equal(1, p.score);
             Assert.Equal("Nara derrotó a Bot 1", app.feed);
+            Frames(1);
+            Assert.Contains("Nara derrotó a Bot 1", Texts());
             Assert.True(Until(() => bot.Alive, 120, 1 / 30f));
             Assert.Equal(bot.MaxHealth, bot.Health);
             Assert.Equal(app.arena.Respawn(1), bot.transform.position);

@@ -48,7 +48,13 @@ namespace ElementsCombat
                         // Passes only with 4 fighters, an active network and the clock at least 2
                         // seconds below the full match length.
                         if (r.fighters.Count == 4 && r.network.Active && snapshot.remaining < r.config.minutes * 60 - 2)
-                        { Debug.Log("EC_SMOKE_PASS role=" + (host ? "host" : "client") + " fighters=" + r.fighters.Count + " remaining=" + snapshot.remaining); Application.Quit(0); yield break; }
+                        {
+                            Debug.Log("EC_SMOKE_PASS role=" + (host ? "host" : "client") + " fighters=" + r.fighters.Count + " remaining=" + snapshot.remaining);
+                            // The host stays until the client has left, so that its quit cannot
+                            // end the client's match before the client's own check has passed.
+                            while (host && r.network.Lobby.Length > 1 && Time.realtimeSinceStartup < end) yield return null;
+                            Application.Quit(0); yield break;
+                        }
                     }
                 }
                 yield return null;

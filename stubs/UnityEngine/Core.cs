@@ -14,6 +14,7 @@ namespace UnityEngine
     {
         internal bool destroyed;
         string objectName = "";
+        internal Object() { }
         public virtual string name { get => objectName; set => objectName = value ?? ""; }
 
         static bool IsNull(Object o) => ReferenceEquals(o, null) || o.destroyed;
@@ -45,14 +46,14 @@ namespace UnityEngine
         internal virtual void DestroyNow() => destroyed = true;
     }
 
-    public enum FindObjectsSortMode { None, InstanceID }
+    public enum FindObjectsSortMode { None }
 
     public sealed class GameObject : Object
     {
         internal readonly List<Component> components = new List<Component>();
         bool active = true;
         public int layer;
-        public string tag = "Untagged";
+        internal string tag = "Untagged";
         public Transform transform { get; }
 
         public GameObject(string name) : this(name, Type.EmptyTypes) { }
@@ -64,7 +65,7 @@ namespace UnityEngine
         }
 
         public bool activeSelf => active;
-        public bool activeInHierarchy => active && !destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
+        internal bool activeInHierarchy => active && !destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public void SetActive(bool value)
         {
             if (active == value) return;
@@ -123,11 +124,12 @@ namespace UnityEngine
         }
     }
 
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+    public enum PrimitiveType { Sphere, Cube = 3 }
 
     public class Component : Object
     {
         internal GameObject owner;
+        internal Component() { }
         public GameObject gameObject => owner;
         public Transform transform => owner.transform;
         public override string name { get => owner.name; set => owner.name = value; }
@@ -164,6 +166,7 @@ namespace UnityEngine
 
     public class Behaviour : Component
     {
+        internal Behaviour() { }
         public bool enabled = true;
     }
 
@@ -173,6 +176,7 @@ namespace UnityEngine
         Transform parentTransform;
         Vector3 localPos, localScl = Vector3.one;
         Quaternion localRot = Quaternion.identity;
+        internal Transform() { }
 
         public Vector3 localPosition { get => localPos; set => localPos = value; }
         public Quaternion localRotation { get => localRot; set => localRot = value; }
@@ -258,6 +262,7 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         internal bool awoken, started;
+        protected MonoBehaviour() { }
         public Coroutine StartCoroutine(IEnumerator routine)
         {
             var c = new Coroutine(this, routine);
@@ -269,7 +274,7 @@ namespace UnityEngine
         public void StopAllCoroutines() { foreach (var c in Engine.coroutines) if (c.owner == this) c.done = true; }
     }
 
-    public class YieldInstruction { }
+    public class YieldInstruction { internal YieldInstruction() { } }
     public sealed class WaitForSeconds : YieldInstruction
     {
         internal readonly float seconds;
@@ -322,7 +327,7 @@ namespace UnityEngine
         internal readonly Type type;
         public RequireComponent(Type requiredComponent) { type = requiredComponent; }
     }
-    public enum RuntimeInitializeLoadType { AfterSceneLoad, BeforeSceneLoad }
+    public enum RuntimeInitializeLoadType { AfterSceneLoad }
     [AttributeUsage(AttributeTargets.Method)]
     public sealed class RuntimeInitializeOnLoadMethodAttribute : Attribute
     {

@@ -8,7 +8,11 @@ using System.Linq;
 namespace UnityEngine
 {
     public enum TextAnchor { MiddleCenter = 4 }
-    public class GUIStyleState { public Color textColor = Color.black; }
+    public class GUIStyleState
+    {
+        public Color textColor = Color.black;
+        internal GUIStyleState() { }
+    }
     public class GUIStyle
     {
         public TextAnchor alignment;
@@ -26,15 +30,21 @@ namespace UnityEngine
         }
         public static GUIStyle none { get; } = new GUIStyle();
     }
-    public class GUIContent { public static GUIContent none { get; } = new GUIContent(); }
+    public class GUIContent
+    {
+        internal GUIContent() { }
+        public static GUIContent none { get; } = new GUIContent();
+    }
     public class GUISkin : ScriptableObject
     {
         public GUIStyle label = new GUIStyle(), textField = new GUIStyle();
+        internal GUISkin() { }
     }
     public class Event
     {
         public static Event current = new Event();
         public Vector2 mousePosition;
+        internal Event() { }
     }
 
     /// <summary>One thing a pass drew: kind (label, button, field, slider, texture), its rect in screen pixels, its text.</summary>
@@ -52,6 +62,7 @@ namespace UnityEngine
 
     public class GUI
     {
+        internal GUI() { }
         public static Color color = Color.white;
         public static GUISkin skin { get; } = new GUISkin();
         static Matrix4x4 current = Matrix4x4.identity, inverse = Matrix4x4.identity;

@@ -10,7 +10,7 @@ namespace UnityEngine
     public class Collider : Component
     {
         public bool enabled = true;
-        public Collider() { Physics.all.Add(this); }
+        internal Collider() { Physics.all.Add(this); }
         /// <summary>Queries and the controller see only enabled colliders on active objects.</summary>
         internal bool Live => !destroyed && owner != null && enabled && gameObject.activeInHierarchy;
         /// <summary>Convex pieces: one for a primitive shape, one per triangle for a mesh.</summary>
@@ -26,6 +26,7 @@ namespace UnityEngine
     public class BoxCollider : Collider
     {
         public Vector3 center, size = Vector3.one;
+        internal BoxCollider() { }
         void Frame(out Vector3 c, out Quaternion q, out Vector3 h)
         {
             var s = transform.lossyScale;
@@ -68,10 +69,10 @@ namespace UnityEngine
         }
     }
 
-    public class SphereCollider : Collider
+    internal class SphereCollider : Collider
     {
-        public Vector3 center;
-        public float radius = .5f;
+        internal Vector3 center;
+        internal float radius = .5f;
         void Frame(out Vector3 c, out float r)
         {
             var s = transform.lossyScale;
@@ -91,6 +92,7 @@ namespace UnityEngine
     {
         Mesh mesh;
         bool assigned;
+        internal MeshCollider() { }
         /// <summary>Added without a mesh, the collider takes the MeshFilter's mesh.</summary>
         public Mesh sharedMesh
         {
@@ -153,7 +155,7 @@ namespace UnityEngine
     }
 
     public enum CollisionFlags { None = 0, Sides = 1, Above = 2, Below = 4 }
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum QueryTriggerInteraction { UseGlobal, Ignore }
 
     /// <summary>An upright capsule that moves by Move: stopped by colliders, standing on walkable ground.</summary>
     public class CharacterController : Collider
@@ -163,6 +165,7 @@ namespace UnityEngine
         public bool isGrounded { get; private set; }
         public Vector3 velocity { get; private set; }
         const float Skin = .01f;
+        internal CharacterController() { }
 
         internal void Capsule(Vector3 position, out Vector3 a, out Vector3 b, out float r)
         {

@@ -95,11 +95,16 @@ namespace UnityEngine
         }
     }
 
-    public class MeshFilter : Component { public Mesh sharedMesh; }
+    public class MeshFilter : Component
+    {
+        public Mesh sharedMesh;
+        internal MeshFilter() { }
+    }
 
     public class Shader : Object
     {
         static readonly Dictionary<string, int> ids = new Dictionary<string, int>();
+        internal Shader() { }
         public static Shader Find(string name) => new Shader { name = name };
         public static int PropertyToID(string name)
         {
@@ -113,7 +118,7 @@ namespace UnityEngine
         internal readonly Dictionary<string, Color> colors = new Dictionary<string, Color>();
         internal readonly Dictionary<string, float> floats = new Dictionary<string, float>();
         internal readonly HashSet<string> keywords = new HashSet<string>();
-        public Shader shader;
+        internal Shader shader;
         public Color color = Color.white;
         public Material(Shader shader) { this.shader = shader; }
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
@@ -134,6 +139,7 @@ namespace UnityEngine
     {
         Material[] materials = new Material[1];
         MaterialPropertyBlock block;
+        internal Renderer() { }
         public bool enabled = true;
         public Material sharedMaterial { get => materials.FirstOrDefault(); set => materials = new[] { value }; }
         /// <summary>As in the engine, reading material gives this renderer its own copy.</summary>
@@ -169,14 +175,22 @@ namespace UnityEngine
             foreach (var f in properties.floats) block.floats[f.Key] = f.Value;
         }
     }
-    public class MeshRenderer : Renderer { }
-    public class SkinnedMeshRenderer : Renderer { public bool updateWhenOffscreen; }
-    public class TrailRenderer : Renderer { public float time = 5, startWidth = 1, endWidth = 1, minVertexDistance = .1f; }
+    public class MeshRenderer : Renderer { internal MeshRenderer() { } }
+    public class SkinnedMeshRenderer : Renderer
+    {
+        public bool updateWhenOffscreen;
+        internal SkinnedMeshRenderer() { }
+    }
+    public class TrailRenderer : Renderer
+    {
+        public float time = 5, startWidth = 1, endWidth = 1, minVertexDistance = .1f;
+        internal TrailRenderer() { }
+    }
 
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp }
+    public enum FilterMode { Bilinear = 1 }
+    public enum TextureWrapMode { Clamp = 1 }
     public enum TextureFormat { RGB24 = 3, RGBA32 = 4 }
-    public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
+    public enum ScaleMode { StretchToFill, ScaleToFit = 2 }
 
     public class Texture : Object
     {
@@ -186,6 +200,7 @@ namespace UnityEngine
         public TextureWrapMode wrapMode;
         internal int width => w;
         internal int height => h;
+        internal Texture() { }
     }
 
     public class Texture2D : Texture
@@ -227,7 +242,7 @@ namespace UnityEngine
         public void Release() { }
     }
 
-    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
+    public enum CameraClearFlags { Skybox = 1, SolidColor = 2 }
 
     public class Camera : Behaviour
     {
@@ -237,6 +252,7 @@ namespace UnityEngine
         public float depth, farClipPlane = 1000, fieldOfView = 60, nearClipPlane = .3f, orthographicSize = 5;
         public bool orthographic;
         public RenderTexture targetTexture;
+        internal Camera() { }
         /// <summary>Nothing is drawn: the target is cleared to the background colour.</summary>
         public void Render() { if (targetTexture) Array.Fill(targetTexture.pixels, backgroundColor); }
         /// <summary>Each frame, as in the engine, every enabled camera on an active object renders into its target texture.</summary>
@@ -270,17 +286,18 @@ namespace UnityEngine
         }
     }
 
-    public enum LightType { Spot, Directional, Point }
-    public enum LightShadows { None, Hard, Soft }
+    public enum LightType { Directional = 1, Point = 2 }
+    public enum LightShadows { Soft = 2 }
     public class Light : Behaviour
     {
         public int cullingMask = -1;
         public float intensity = 1;
         public LightShadows shadows;
         public LightType type = LightType.Point;
+        internal Light() { }
     }
 
-    public enum FogMode { Linear = 1, Exponential, ExponentialSquared }
+    public enum FogMode { Linear = 1 }
     public static class RenderSettings
     {
         public static Color ambientLight, fogColor;
@@ -293,6 +310,7 @@ namespace UnityEngine
     {
         internal float[] samples;
         internal int frequency, channels;
+        internal AudioClip() { }
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
             new AudioClip { name = name, samples = new float[lengthSamples * channels], channels = channels, frequency = frequency };
         public bool SetData(float[] data, int offsetSamples)
@@ -301,15 +319,27 @@ namespace UnityEngine
             return true;
         }
     }
-    public class AudioListener : Behaviour { }
+    public class AudioListener : Behaviour { internal AudioListener() { } }
     /// <summary>No sound is played on these machines.</summary>
-    public class AudioSource : Behaviour { public void PlayOneShot(AudioClip clip, float volumeScale) { } }
+    public class AudioSource : Behaviour
+    {
+        internal AudioSource() { }
+        public void PlayOneShot(AudioClip clip, float volumeScale) { }
+    }
 
-    public class Motion : Object { }
-    public class AnimationClip : Motion { public float length => 1f; }
-    public class RuntimeAnimatorController : Object { public AnimationClip[] animationClips => new AnimationClip[0]; }
-    public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
-    public enum AvatarIKGoal { LeftFoot, RightFoot, LeftHand, RightHand }
+    public class Motion : Object { internal Motion() { } }
+    public class AnimationClip : Motion
+    {
+        internal AnimationClip() { }
+        public float length => 1f;
+    }
+    public class RuntimeAnimatorController : Object
+    {
+        internal RuntimeAnimatorController() { }
+        public AnimationClip[] animationClips => new AnimationClip[0];
+    }
+    public enum AnimatorCullingMode { AlwaysAnimate }
+    public enum AvatarIKGoal { LeftFoot, RightFoot }
     public enum HumanBodyBones { LeftHand = 17, RightHand = 18 }
     /// <summary>Plain: no controller ships, so nothing animates; calls are accepted and kept where asked back.</summary>
     public class Animator : Behaviour
@@ -322,6 +352,7 @@ namespace UnityEngine
         public AnimatorCullingMode cullingMode;
         public RuntimeAnimatorController runtimeAnimatorController;
         public float speed = 1;
+        internal Animator() { }
         public bool isHuman => false;
         public int layerCount => runtimeAnimatorController ? 1 : 0;
         public static int StringToHash(string name) => name.GetHashCode();
@@ -340,9 +371,10 @@ namespace UnityEngine
         public void Update(float deltaTime) { }
     }
 
-    public class ScriptableObject : Object { }
+    public class ScriptableObject : Object { internal ScriptableObject() { } }
     public class Font : Object
     {
+        internal Font() { }
         public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new Font { name = fontname };
     }
 
@@ -353,7 +385,7 @@ namespace UnityEngine
         public static T[] LoadAll<T>(string path) where T : Object => new T[0];
     }
 
-    public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }
+    public enum FullScreenMode { FullScreenWindow = 1, Windowed = 3 }
     /// <summary>A 1920×1080 desktop; SetResolution sets the window size.</summary>
     public static class Screen
     {
@@ -366,11 +398,12 @@ namespace UnityEngine
     }
     public class Display
     {
+        internal Display() { }
         public static Display main { get; } = new Display();
         public int systemWidth => 1920;
         public int systemHeight => 1080;
     }
-    public enum CursorLockMode { None, Locked, Confined }
+    public enum CursorLockMode { None, Locked }
     public static class Cursor
     {
         public static CursorLockMode lockState;

@@ -48,7 +48,7 @@ namespace ElementsCombat
                     // game does not stop discovery.
                     nextQuery = Time.unscaledTime + 2;
                     byte[] b = Encoding.UTF8.GetBytes(Query);
-                    socket.Send(b, b.Length, new IPEndPoint(IPAddress.Parse(PlayerPrefs.GetString("lanBroadcast", "255.255.255.255")), DiscoveryPort));
+                    socket.Send(b, b.Length, new IPEndPoint(IPAddress.Parse(PlayerPrefs.GetString("lanBroadcast", IPAddress.Broadcast.ToString())), DiscoveryPort));
                     // Also query a server on the same host, which may not see its own broadcasts.
                     socket.Send(b, b.Length, new IPEndPoint(IPAddress.Loopback, DiscoveryPort));
                 }

@@ -86,11 +86,16 @@ namespace Player
                 case "type": GUI.Type(rest); return 2;
                 case "erase": GUI.Erase(Count(0, 1)); return 2;
                 case "key":
-                    if (args.Length == 0 || !Enum.TryParse<KeyCode>(args[0], true, out var key) || !Enum.IsDefined(key))
-                    { Console.Error.WriteLine("key: unknown key " + rest); return 0; }
-                    Input.held.Add(key); Input.pressed.Add(key);
-                    afterFrames = () => Input.held.Remove(key);
-                    return Math.Max(1, Count(1, 1));
+                    // Several names are held together, e.g. "key W LeftShift 60" sprints forward.
+                    int names = args.Length > 0 && int.TryParse(args[^1], out _) ? args.Length - 1 : args.Length;
+                    var keys = new KeyCode[names];
+                    for (int i = 0; i < names; i++)
+                        if (!Enum.TryParse(args[i], true, out keys[i]) || !Enum.IsDefined(keys[i]))
+                        { Console.Error.WriteLine("key: unknown key " + args[i]); return 0; }
+                    if (names == 0) { Console.Error.WriteLine("key: needs a key name"); return 0; }
+                    foreach (var key in keys) { Input.held.Add(key); Input.pressed.Add(key); }
+                    afterFrames = () => Input.held.ExceptWith(keys);
+                    return Math.Max(1, Count(names, 1));
                 case "mouse":
                     int button = Count(0, -1);
                     if (button < 0 || button >= Input.mouse.Length) { Console.Error.WriteLine("mouse: unknown button " + rest); return 0; }

@@ -219,8 +219,6 @@ namespace UnityEngine
             return new Vector3(Div(q.x, localScl.x), Div(q.y, localScl.y), Div(q.z, localScl.z));
         }
         static float Div(float a, float b) => b == 0 ? 0 : a / b;
-        internal Vector3 TransformDirection(Vector3 d) => rotation * d;
-        internal Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
 
         public void SetParent(Transform newParent) => SetParent(newParent, true);
         public void SetParent(Transform newParent, bool worldPositionStays)

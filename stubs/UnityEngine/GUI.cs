@@ -58,6 +58,13 @@ namespace UnityEngine
     static class Rects
     {
         internal static Rect MinMax(float x0, float y0, float x1, float y1) => new Rect(x0, y0, x1 - x0, y1 - y0);
+        /// <summary>The rect that holds r's corners moved by m.</summary>
+        internal static Rect Map(Matrix4x4 m, Rect r)
+        {
+            var a = m.MultiplyPoint3x4(new Vector3(r.x, r.y, 0));
+            var b = m.MultiplyPoint3x4(new Vector3(r.xMax, r.yMax, 0));
+            return MinMax(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Max(a.x, b.x), Math.Max(a.y, b.y));
+        }
     }
 
     public class GUI
@@ -89,12 +96,7 @@ namespace UnityEngine
             get { var p = inverse.MultiplyPoint3x4(new Vector3(mouse.x, mouse.y, 0)); return new Vector2(p.x - offset.x, p.y - offset.y); }
         }
         static void Sync() => Event.current.mousePosition = Local;
-        static Rect ToScreen(Rect r)
-        {
-            var a = current.MultiplyPoint3x4(new Vector3(r.x + offset.x, r.y + offset.y, 0));
-            var b = current.MultiplyPoint3x4(new Vector3(r.xMax + offset.x, r.yMax + offset.y, 0));
-            return Rects.MinMax(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Max(a.x, b.x), Math.Max(a.y, b.y));
-        }
+        static Rect ToScreen(Rect r) => Rects.Map(current, new Rect(r.x + offset.x, r.y + offset.y, r.width, r.height));
         /// <summary>True once for the control that holds the waiting click; the click is used up.</summary>
         static bool Hit(Rect r)
         {
@@ -147,13 +149,7 @@ namespace UnityEngine
         internal static void Type(string text) => edits.Add(text);
         internal static void Erase(int count) { for (int i = 0; i < count; i++) edits.Add("\b"); }
         /// <summary>A rect in screen pixels given in canvas units.</summary>
-        internal static Rect ToCanvas(Rect screen)
-        {
-            var inv = canvas.inverse;
-            var a = inv.MultiplyPoint3x4(new Vector3(screen.x, screen.y, 0));
-            var b = inv.MultiplyPoint3x4(new Vector3(screen.xMax, screen.yMax, 0));
-            return Rects.MinMax(a.x, a.y, b.x, b.y);
-        }
+        internal static Rect ToCanvas(Rect screen) => Rects.Map(canvas.inverse, screen);
 
         public static bool Button(Rect position, GUIContent content, GUIStyle style)
         {

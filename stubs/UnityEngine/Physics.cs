@@ -175,10 +175,12 @@ namespace UnityEngine
             var c = position + transform.rotation * Vector3.Scale(center, s);
             a = c - Vector3.up * half; b = c + Vector3.up * half;
         }
+        /// <summary>The box around the capsule of axis ab and radius r.</summary>
+        static Bounds Around(Vector3 a, Vector3 b, float r) => new Bounds((a + b) * .5f, new Vector3(2 * r, (b - a).magnitude + 2 * r, 2 * r));
         internal override Bounds PartBounds(int part)
         {
             Capsule(transform.position, out var a, out var b, out float r);
-            return new Bounds((a + b) * .5f, new Vector3(2 * r, (b - a).magnitude + 2 * r, 2 * r));
+            return Around(a, b, r);
         }
         internal override Vector3 Closest(int part, Vector3 p)
         {
@@ -224,8 +226,7 @@ namespace UnityEngine
             float step = isGrounded && motion.y <= 0 && across.sqrMagnitude > 1e-10f ? stepOffset : 0;
             Capsule(start, out var a, out var b, out float r);
             float reach = across.magnitude + Math.Abs(motion.y) + step + r + Skin;
-            var region = new Bounds((a + b) * .5f, new Vector3(2 * reach, (b - a).magnitude + 2 * reach, 2 * reach));
-            var near = Physics.Candidates(~0, region, this);
+            var near = Physics.Candidates(~0, Around(a, b, reach), this);
             var pos = start;
             float rise = Math.Max(0, motion.y) + step;
             if (rise > 0) pos = Slide(pos, Vector3.up * rise, near, ref flags);
@@ -258,8 +259,7 @@ namespace UnityEngine
                     for (int k = 0; k < parts; k++)
                     {
                         Capsule(pos, out var a, out var b, out float r);
-                        var box = new Bounds((a + b) * .5f, new Vector3(2 * r, (b - a).magnitude + 2 * r, 2 * r) + Vector3.one * 2 * Skin);
-                        if (!Physics.Overlap(box, c.PartBounds(k))) continue;
+                        if (!Physics.Overlap(Around(a, b, r + Skin), c.PartBounds(k))) continue;
                         float gap = Physics.SegmentGap(c, k, a, b, out var onSeg, out var onShape);
                         if (gap >= r + Skin) continue;
                         Vector3 n;
@@ -450,7 +450,7 @@ namespace UnityEngine
                 if (kind == 1 && (!any || h.distance < hitInfo.distance)) { hitInfo = h; any = true; }
             return any;
         }
-        /// <summary>Colliders the sphere overlaps where it starts come first, at distance 0 with point zero.</summary>
+        /// <summary>Colliders the sphere overlaps where it starts are reported at distance 0 with point zero.</summary>
         public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
             var hits = new List<RaycastHit>();

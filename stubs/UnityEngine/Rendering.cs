@@ -218,7 +218,6 @@ namespace UnityEngine
             return t;
         }
         public void SetPixels(Color[] colors) { if (colors.Length == pixels.Length) Array.Copy(colors, pixels, colors.Length); }
-        internal Color GetPixel(int x, int y) => pixels[Mathf.Clamp(y, 0, h - 1) * w + Mathf.Clamp(x, 0, w - 1)];
         public void Apply() { }
         /// <summary>Copies from RenderTexture.active into this texture, rows counted from the bottom.</summary>
         public void ReadPixels(Rect source, int destX, int destY)

@@ -14,7 +14,6 @@ namespace UnityEngine
         public Vector2(float x, float y) { this.x = x; this.y = y; }
 
         internal static Vector2 zero => new Vector2(0f, 0f);
-        internal static Vector2 one => new Vector2(1f, 1f);
         internal float sqrMagnitude => x * x + y * y;
         internal float magnitude => MathF.Sqrt(x * x + y * y);
 
@@ -139,33 +138,6 @@ namespace UnityEngine
         // Rotates z degrees about Z, then x about X, then y about Y (world axes).
         public static Quaternion Euler(float x, float y, float z)
             => AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
-        internal static Quaternion Euler(Vector3 e) => Euler(e.x, e.y, e.z);
-
-        internal Vector3 eulerAngles
-        {
-            get
-            {
-                Basis(out float m00, out _, out float m02, out float m10, out float m11, out float m12, out float m20, out _, out float m22);
-                float sx = Mathf.Clamp(-m12, -1f, 1f);
-                float ex = MathF.Asin(sx), ey, ez;
-                if (MathF.Abs(sx) < 0.99999f) { ey = MathF.Atan2(m02, m22); ez = MathF.Atan2(m10, m11); }
-                else { ey = MathF.Atan2(-m20, m00); ez = 0f; }
-                return new Vector3(Wrap360(ex * Mathf.Rad2Deg), Wrap360(ey * Mathf.Rad2Deg), Wrap360(ez * Mathf.Rad2Deg));
-            }
-            set { this = Euler(value); }
-        }
-
-        static float Wrap360(float a) { a %= 360f; if (a < 0f) a += 360f; return a >= 360f ? 0f : a; }
-
-        // Rotation matrix (row, column) of this (unit) quaternion.
-        void Basis(out float m00, out float m01, out float m02, out float m10, out float m11, out float m12,
-                   out float m20, out float m21, out float m22)
-        {
-            float xx = x * x, yy = y * y, zz = z * z, xy = x * y, xz = x * z, yz = y * z, wx = w * x, wy = w * y, wz = w * z;
-            m00 = 1f - 2f * (yy + zz); m01 = 2f * (xy - wz); m02 = 2f * (xz + wy);
-            m10 = 2f * (xy + wz); m11 = 1f - 2f * (xx + zz); m12 = 2f * (yz - wx);
-            m20 = 2f * (xz - wy); m21 = 2f * (yz + wx); m22 = 1f - 2f * (xx + yy);
-        }
 
         internal static Quaternion FromBasis(float m00, float m01, float m02, float m10, float m11, float m12,
                                              float m20, float m21, float m22)
@@ -245,13 +217,6 @@ namespace UnityEngine
             return new Quaternion(-q.x / n, -q.y / n, -q.z / n, q.w / n);
         }
 
-        // Angle in degrees between two rotations.
-        internal static float Angle(Quaternion a, Quaternion b)
-        {
-            float d = MathF.Min(MathF.Abs(Dot(a, b)), 1f);
-            return d > 0.999999f ? 0f : MathF.Acos(d) * 2f * Mathf.Rad2Deg;
-        }
-
         public static Quaternion operator *(Quaternion a, Quaternion b) => new Quaternion(
             a.w * b.x + a.x * b.w + a.y * b.z - a.z * b.y,
             a.w * b.y + a.y * b.w + a.z * b.x - a.x * b.z,
@@ -325,22 +290,10 @@ namespace UnityEngine
             };
         }
 
-        internal Vector3 MultiplyPoint(Vector3 p)
-        {
-            float w = m30 * p.x + m31 * p.y + m32 * p.z + m33;
-            Vector3 r = MultiplyPoint3x4(p);
-            return w == 0f ? r : r / w;
-        }
-
         internal Vector3 MultiplyPoint3x4(Vector3 p) => new Vector3(
             m00 * p.x + m01 * p.y + m02 * p.z + m03,
             m10 * p.x + m11 * p.y + m12 * p.z + m13,
             m20 * p.x + m21 * p.y + m22 * p.z + m23);
-
-        internal Vector3 MultiplyVector(Vector3 v) => new Vector3(
-            m00 * v.x + m01 * v.y + m02 * v.z,
-            m10 * v.x + m11 * v.y + m12 * v.z,
-            m20 * v.x + m21 * v.y + m22 * v.z);
 
         // General inverse (Gauss-Jordan with partial pivoting); a singular matrix gives zero.
         internal Matrix4x4 inverse
@@ -390,12 +343,7 @@ namespace UnityEngine
         public static Color black => new Color(0f, 0f, 0f, 1f);
         public static Color clear => new Color(0f, 0f, 0f, 0f);
         public static Color gray => new Color(0.5f, 0.5f, 0.5f, 1f);
-        internal static Color grey => gray;
         public static Color white => new Color(1f, 1f, 1f, 1f);
-        internal static Color red => new Color(1f, 0f, 0f, 1f);
-        internal static Color green => new Color(0f, 1f, 0f, 1f);
-        internal static Color blue => new Color(0f, 0f, 1f, 1f);
-        internal static Color yellow => new Color(1f, 0.92156863f, 0.015686275f, 1f);
 
         public static Color Lerp(Color x, Color y, float t)
         {
@@ -421,18 +369,15 @@ namespace UnityEngine
     {
         float m_X, m_Y, m_W, m_H;
         public Rect(float x, float y, float width, float height) { m_X = x; m_Y = y; m_W = width; m_H = height; }
-        internal Rect(Vector2 position, Vector2 size) : this(position.x, position.y, size.x, size.y) { }
 
         public float x { get => m_X; set => m_X = value; }
         public float y { get => m_Y; set => m_Y = value; }
         public float width { get => m_W; set => m_W = value; }
         public float height { get => m_H; set => m_H = value; }
-        internal float xMin { get => m_X; set { float xm = xMax; m_X = value; m_W = xm - value; } }
-        internal float yMin { get => m_Y; set { float ym = yMax; m_Y = value; m_H = ym - value; } }
+        internal float xMin => m_X;
+        internal float yMin => m_Y;
         public float xMax { get => m_X + m_W; set => m_W = value - m_X; }
         public float yMax { get => m_Y + m_H; set => m_H = value - m_Y; }
-        internal Vector2 position { get => new Vector2(m_X, m_Y); set { m_X = value.x; m_Y = value.y; } }
-        internal Vector2 size { get => new Vector2(m_W, m_H); set { m_W = value.x; m_H = value.y; } }
         public Vector2 center
         {
             get => new Vector2(m_X + m_W / 2f, m_Y + m_H / 2f);
@@ -454,19 +399,13 @@ namespace UnityEngine
         Vector3 m_Center, m_Extents;
         public Bounds(Vector3 center, Vector3 size) { m_Center = center; m_Extents = size * 0.5f; }
 
-        internal Vector3 center { get => m_Center; set => m_Center = value; }
+        internal Vector3 center => m_Center;
         internal Vector3 extents { get => m_Extents; set => m_Extents = value; }
-        internal Vector3 size { get => m_Extents * 2f; set => m_Extents = value * 0.5f; }
-        internal Vector3 min { get => m_Center - m_Extents; set => SetMinMax(value, max); }
-        internal Vector3 max { get => m_Center + m_Extents; set => SetMinMax(min, value); }
+        internal Vector3 min => m_Center - m_Extents;
+        internal Vector3 max => m_Center + m_Extents;
 
         internal void SetMinMax(Vector3 min, Vector3 max) { m_Extents = (max - min) * 0.5f; m_Center = min + m_Extents; }
         internal void Encapsulate(Vector3 p) => SetMinMax(Vector3.Min(min, p), Vector3.Max(max, p));
-        internal bool Contains(Vector3 p)
-        {
-            Vector3 lo = min, hi = max;
-            return p.x >= lo.x && p.x <= hi.x && p.y >= lo.y && p.y <= hi.y && p.z >= lo.z && p.z <= hi.z;
-        }
 
         public override string ToString() => $"Center: {m_Center}, Extents: {m_Extents}";
     }
@@ -474,9 +413,6 @@ namespace UnityEngine
     public struct Mathf
     {
         public const float PI = MathF.PI;
-        internal const float Infinity = float.PositiveInfinity;
-        internal const float NegativeInfinity = float.NegativeInfinity;
-        internal const float Epsilon = float.Epsilon;
         internal const float Deg2Rad = MathF.PI / 180f;
         internal const float Rad2Deg = 180f / MathF.PI;
 
@@ -485,17 +421,10 @@ namespace UnityEngine
         public static float Sin(float f) => MathF.Sin(f);
         public static float Cos(float f) => MathF.Cos(f);
         internal static float Tan(float f) => MathF.Tan(f);
-        internal static float Asin(float f) => MathF.Asin(f);
-        internal static float Acos(float f) => MathF.Acos(f);
-        internal static float Atan(float f) => MathF.Atan(f);
         public static float Atan2(float y, float x) => MathF.Atan2(y, x);
         public static float Sqrt(float f) => MathF.Sqrt(f);
         public static float Pow(float f, float p) => MathF.Pow(f, p);
         public static float Exp(float p) => MathF.Exp(p);
-        internal static float Log(float f) => MathF.Log(f);
-        internal static float Floor(float f) => MathF.Floor(f);
-        internal static float Ceil(float f) => MathF.Ceiling(f);
-        internal static float Round(float f) => MathF.Round(f);
         public static int FloorToInt(float f) => (int)MathF.Floor(f);
         public static int CeilToInt(float f) => (int)MathF.Ceiling(f);
         public static int RoundToInt(float f) => (int)MathF.Round(f); // to even at .5, as Unity
@@ -505,10 +434,6 @@ namespace UnityEngine
         public static int Min(int a, int b) => a < b ? a : b;
         public static float Max(float a, float b) => a > b ? a : b;
         public static int Max(int a, int b) => a > b ? a : b;
-        internal static float Min(params float[] values) { float m = values.Length > 0 ? values[0] : 0f; foreach (var v in values) if (v < m) m = v; return m; }
-        internal static int Min(params int[] values) { int m = values.Length > 0 ? values[0] : 0; foreach (var v in values) if (v < m) m = v; return m; }
-        internal static float Max(params float[] values) { float m = values.Length > 0 ? values[0] : 0f; foreach (var v in values) if (v > m) m = v; return m; }
-        internal static int Max(params int[] values) { int m = values.Length > 0 ? values[0] : 0; foreach (var v in values) if (v > m) m = v; return m; }
 
         public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
         public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
@@ -530,8 +455,6 @@ namespace UnityEngine
             t = Repeat(t, length * 2f);
             return length - Abs(t - length);
         }
-        internal static bool Approximately(float a, float b)
-            => Abs(b - a) < Max(1e-6f * Max(Abs(a), Abs(b)), Epsilon * 8f);
 
         // 2D gradient noise (Perlin): smooth, deterministic, roughly in 0..1.
         static readonly int[] s_Perm = MakePerm();
@@ -575,10 +498,9 @@ namespace UnityEngine
 
     public static class Random
     {
-        static System.Random s_Rng = new System.Random();
+        static readonly System.Random s_Rng = new System.Random();
         static readonly object s_Lock = new object();
 
-        internal static void InitState(int seed) { lock (s_Lock) s_Rng = new System.Random(seed); }
         static float Next01() { lock (s_Lock) return (float)s_Rng.NextDouble(); }
 
         public static float value => Next01();
@@ -617,8 +539,8 @@ namespace UnityEngine
     {
         Vector3 m_Origin, m_Direction;
         internal Ray(Vector3 origin, Vector3 direction) { m_Origin = origin; m_Direction = direction.normalized; }
-        internal Vector3 origin { get => m_Origin; set => m_Origin = value; }
-        internal Vector3 direction { get => m_Direction; set => m_Direction = value.normalized; }
+        internal Vector3 origin => m_Origin;
+        internal Vector3 direction => m_Direction;
         public Vector3 GetPoint(float distance) => m_Origin + m_Direction * distance;
         public override string ToString() => $"Origin: {m_Origin}, Dir: {m_Direction}";
     }
@@ -645,10 +567,7 @@ namespace UnityEngine
         internal int right { get; set; }
         internal int top { get; set; }
         internal int bottom { get; set; }
-        internal RectOffset() { }
         public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
-        internal int horizontal => left + right;
-        internal int vertical => top + bottom;
         public override string ToString() => $"RectOffset (l:{left} r:{right} t:{top} b:{bottom})";
     }
 }

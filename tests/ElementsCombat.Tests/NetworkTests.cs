@@ -310,7 +310,6 @@ namespace ElementsCombat.Tests
         public void NetworkCheckPairPassesInTwoPlayers()
         {
             // The check runs the console host stubs/Player, with the game's fixed ports.
-            if (!Directory.Exists(Path.Combine(Root, "stubs", "Player"))) return;
             WaitFree(47777, false); WaitFree(LocalServerDirectory.Port, false); WaitFree(LanDiscovery.DiscoveryPort, true);
             string Data(string role)
             {

@@ -23,12 +23,13 @@ namespace ElementsCombat
             // replace it.
             if (dead) return;
             BeginDeath(DeathSide.None);
-            // DeathBack is accepted for every element; other names must appear among that
-            // element's variants.
-            if (selected == "DeathBack" || System.Array.IndexOf(DeathAnimations.Variants(element), selected) >= 0)
+            // The set's back death is accepted for every element; other names must appear among
+            // that element's variants.
+            string back = ElementAnimations.Get(element).deathBack;
+            if (selected == back || System.Array.IndexOf(DeathAnimations.Variants(element), selected) >= 0)
             {
                 DeathState = selected;
-                rearDeath = selected == "DeathBack";
+                rearDeath = selected == back;
             }
         }
         public void BeginDeath(DeathSide side)

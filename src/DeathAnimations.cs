@@ -36,9 +36,9 @@ namespace ElementsCombat
             switch (side)
             {
                 case DeathSide.Front: return Pick(s.deathsFront);
-                // Back never draws from a per-element pool, so every element returns the same
-                // state name here.
-                case DeathSide.Back: return "DeathBack";
+                // Back never draws from a per-element pool: it is the set's single deathBack clip,
+                // the one preloaded.
+                case DeathSide.Back: return s.deathBack;
                 case DeathSide.Right: return Pick(s.deathsRight);
                 case DeathSide.Left: return Pick(s.deathsLeft);
                 default: return null;   // DeathSide.None → use the global fallback

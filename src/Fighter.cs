@@ -142,11 +142,11 @@ namespace ElementsCombat
             if (app.NetworkClient) return;
             // Dodging gives full immunity. The shield blocks all damage, knockback and status
             // effects, and only shows a burst.
-            if (!Alive || dodgeTime > 0) return; if (shieldTime > 0) { VisualBurst.Spawn(transform.position + Vector3.up, Catalog.Tint(element), 1, 0.2f); if (!bot) app.message = "Bloqueo"; return; }
+            if (!Alive || dodgeTime > 0) return; if (shieldTime > 0) { VisualBurst.Spawn(transform.position + Vector3.up, Catalog.Tint(element), 1, 0.2f); if (this == app.player) app.message = "Bloqueo"; return; }
             Health = Mathf.Max(0, Health - amount); lastAttacker = source; knockback += new Vector3(direction.x, 0, direction.z) * push;
             if (source) { if (source.element == Element.Agua) slowTime = 1.3f; if (source.element == Element.Fuego) burnTime = 2; }
             VisualBurst.Spawn(transform.position + Vector3.up, Catalog.Tint(source ? source.element : element), 0.7f, 0.35f);
-            if (!bot) { app.hitFlash = 0.2f; app.Sound(100, 0.1f); }
+            if (this == app.player) { app.hitFlash = 0.2f; app.Sound(100, 0.1f); }
             else if (source == app.player) app.hitMarker = 0.16f;
             if (Health <= 0)
             {

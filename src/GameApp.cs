@@ -372,9 +372,10 @@ namespace ElementsCombat
         void OnGUI()
         {
             // Clears the whole window to paper outside the match so the letterbox bars around the
-            // 1600×900 canvas are not left undrawn. In-match screens skip this so the 3D view
-            // stays visible.
-            InitUI(); GUI.matrix=Matrix4x4.identity; if(screen!=ScreenId.Match&&screen!=ScreenId.Pause&&screen!=ScreenId.Results)Fill(new Rect(0,0,Screen.width,Screen.height),paper);
+            // 1600×900 canvas are not left undrawn. In-match screens, and Options opened from
+            // Pause, skip this so the 3D view stays visible.
+            bool overMatch=screen==ScreenId.Options&&optionsBack==ScreenId.Pause;
+            InitUI(); GUI.matrix=Matrix4x4.identity; if(screen!=ScreenId.Match&&screen!=ScreenId.Pause&&screen!=ScreenId.Results&&!overMatch)Fill(new Rect(0,0,Screen.width,Screen.height),paper);
             // Uniform scale that fits 1600×900 inside the window, centered. At 1920×1080 the scale
             // is 1.2 with no offset. At 1920×1200 the scale is 1.2 and oy is 60.
             float scale=Mathf.Min(Screen.width/1600f,Screen.height/900f); float ox=(Screen.width-1600*scale)/2,oy=(Screen.height-900*scale)/2;
@@ -386,7 +387,8 @@ namespace ElementsCombat
             if(screen==ScreenId.Match)return;
             if(screen==ScreenId.Pause){DrawPause();return;}
             if(screen==ScreenId.Results){DrawResults();return;}
-            Fill(new Rect(0,0,1600,900),paper);
+            // Over the match the page is translucent, so the match shows through.
+            Color page=paper;if(overMatch)page.a=.85f;Fill(new Rect(0,0,1600,900),page);
             if(screen==ScreenId.Main || screen==ScreenId.Modes || screen==ScreenId.Loading || screen==ScreenId.Multiplayer)
                 if(menuArt)GUI.DrawTexture(new Rect(0,0,1600,900),menuArt,ScaleMode.StretchToFill);
             Border(new Rect(23,22,1554,856),ink,2);

@@ -576,7 +576,7 @@ namespace ElementsCombat
                 };
                 using (StringContent content = new StringContent(JsonUtility.ToJson(announcement), Encoding.UTF8, "application/json"))
                 {
-                    HttpResponseMessage response = await http.PostAsync(uri.AbsoluteUri.TrimEnd('/') + "/announce", content);
+                    using HttpResponseMessage response = await http.PostAsync(uri.AbsoluteUri.TrimEnd('/') + "/announce", content);
                     string json = await response.Content.ReadAsStringAsync();
                     if (this == null || requestGeneration != generation) return;
                     // Announce replies over 8192 characters, or with a non-success status, count

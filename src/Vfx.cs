@@ -152,9 +152,9 @@ namespace ElementsCombat
                 // its direction of travel.
                 var t = FlatFlame("fire_tongue", go.transform, dir * radius * 1.05f + Vector3.back * radius * (0.4f + len * (heavy ? 2.4f : 1.4f)),
                                   radius * (0.45f - len * 0.15f), new Vector3(0.75f, 0.75f, Random.Range(2f, 3.2f)));
-                // This sets the world rotation, not the local one, so the tongue points along
-                // world back regardless of the parent's heading.
-                t.transform.rotation = Quaternion.LookRotation(Vector3.back + dir * 0.25f);
+                // The local rotation points the tongue along local back, following the parent's
+                // heading.
+                t.transform.localRotation = Quaternion.LookRotation(Vector3.back + dir * 0.25f);
             }
             return go;
         }
@@ -693,7 +693,7 @@ namespace ElementsCombat
                 // catalogue tint.
                 r.sharedMaterial = Emissive(e == Element.Fuego ? Fire : Catalog.Tint(e), 2.2f);
                 var f = r.gameObject.AddComponent<Flicker>();
-                f.color = Fire;
+                f.color = e == Element.Fuego ? Fire : Catalog.Tint(e);
                 f.glow = 2.2f;
             }
             return go;

@@ -74,6 +74,9 @@ namespace ElementsCombat.Tests
             Assert.True(target.slowTime > 0);
 
             Assert.True(fuego.Cast(2, p.transform.position - fuego.transform.position));
+            // The ball travels along -x, and its flame tongues point back along +x.
+            var tongues = Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Where(t => t.name == "fire_tongue").ToArray();
+            Assert.NotEmpty(tongues); Assert.All(tongues, t => Assert.True(t.forward.x > .5f));
             Assert.True(Until(() => p.Health < p.MaxHealth, 60));
             Assert.Equal(p.MaxHealth - 12, p.Health);
             Assert.True(p.burnTime > 0);

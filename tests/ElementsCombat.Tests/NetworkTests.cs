@@ -173,6 +173,10 @@ namespace ElementsCombat.Tests
                 return got.LastOrDefault(m => m.type == "state")?.fighters[1].position.x > x + 1;
             }));
             Assert.True(beto.transform.position.x > x + 1);
+            // The host player's hit on the remote player shows the host's hit marker, not the host's hurt flash.
+            app.hitFlash = app.hitMarker = 0; beto.shieldTime = beto.dodgeTime = 0;
+            beto.Hit(10, app.player, Vector3.forward);
+            Assert.Equal((0f, .16f), (app.hitFlash, app.hitMarker));
 
             client.Dispose();
             Assert.True(Wait(() => beto.bot));

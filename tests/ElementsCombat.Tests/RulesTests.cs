@@ -77,6 +77,8 @@ namespace ElementsCombat.Tests
             Assert.Equal(DeathSide.Right, DeathAnimations.Classify(forward, Vector3.left));
             Assert.Equal(DeathSide.None, DeathAnimations.Classify(Vector3.up, Vector3.back));
             Assert.Equal(DeathSide.None, DeathAnimations.Classify(forward, Vector3.zero));
+            // A death from behind plays the set's back clip, the one preloaded.
+            Assert.Equal(ElementAnimations.Get(Element.Tierra).deathBack, DeathAnimations.PickState(Element.Tierra, DeathSide.Back));
         }
 
         [Fact]

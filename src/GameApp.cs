@@ -382,7 +382,7 @@ namespace ElementsCombat
             GUI.matrix=Matrix4x4.TRS(new Vector3(ox,oy,0),Quaternion.identity,new Vector3(scale,scale,1));
             // The HUD also stays under Pause, Results, and Options opened from Pause, so the match
             // remains visible behind those overlays.
-            if(screen==ScreenId.Match||screen==ScreenId.Pause||screen==ScreenId.Results||(screen==ScreenId.Options && optionsBack==ScreenId.Pause))DrawHud();
+            if(screen==ScreenId.Match||screen==ScreenId.Pause||screen==ScreenId.Results||overMatch)DrawHud();
             // In a running match only the HUD is drawn, with no menu frame.
             if(screen==ScreenId.Match)return;
             if(screen==ScreenId.Pause){DrawPause();return;}

@@ -687,13 +687,14 @@ namespace ElementsCombat
             go.name = "custom_body";
             // Strip authored colliders and re-skin with flickering emissive materials.
             foreach (var c in go.GetComponentsInChildren<Collider>()) Object.Destroy(c);
+            // Fire always gets the Fire colour at glow 2.2, and other elements get their catalogue
+            // tint.
+            var tint = e == Element.Fuego ? Fire : Catalog.Tint(e);
             foreach (var r in go.GetComponentsInChildren<MeshRenderer>())
             {
-                // Fire always gets the Fire colour at glow 2.2, and other elements get their
-                // catalogue tint.
-                r.sharedMaterial = Emissive(e == Element.Fuego ? Fire : Catalog.Tint(e), 2.2f);
+                r.sharedMaterial = Emissive(tint, 2.2f);
                 var f = r.gameObject.AddComponent<Flicker>();
-                f.color = e == Element.Fuego ? Fire : Catalog.Tint(e);
+                f.color = tint;
                 f.glow = 2.2f;
             }
             return go;
